@@ -81,7 +81,7 @@ namespace CssLauncherHost
             {
                 // DeviceDpi is 96 at 100% scaling, so scale is 1.0 there, 1.5 at 150% and 2.0 at
                 // 200%.
-                var scale = DeviceDpi / 96d;
+                var scale = CurrentDpi / 96d;
                 if (scale <= 0)
                 {
                     return;
@@ -107,13 +107,35 @@ namespace CssLauncherHost
                 Size = new Size(targetWidth, targetHeight);
                 CenterToScreen();
 
-                HostLog.Info($"窗口尺寸：dpi={DeviceDpi} scale={scale:0.##} size={targetWidth}x{targetHeight} workingArea={workingArea.Width}x{workingArea.Height}");
+                HostLog.Info($"窗口尺寸：dpi={CurrentDpi} scale={scale:0.##} size={targetWidth}x{targetHeight} workingArea={workingArea.Width}x{workingArea.Height}");
             }
             catch (Exception ex)
             {
                 HostLog.Warn("按 DPI 调整窗口尺寸失败：" + ex.Message);
             }
         }
+
+        /// <summary>
+        /// Mono 的 WinForms 没有 Control.DeviceDpi：读取放在单独的方法里，缺失时在这里捕获，改用窗口 Graphics 的 DpiX。
+        /// </summary>
+        private int CurrentDpi
+        {
+            get
+            {
+                try
+                {
+                    return ReadDeviceDpi();
+                }
+                catch (MissingMethodException)
+                {
+                    using var graphics = CreateGraphics();
+                    return (int)Math.Round(graphics.DpiX);
+                }
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int ReadDeviceDpi() => DeviceDpi;
 
         private void BuildSplash()
         {
