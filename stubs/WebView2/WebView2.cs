@@ -132,11 +132,8 @@ namespace Microsoft.Web.WebView2.Core
             {
                 Dock = DockStyle.Fill,
                 AutoSize = false,
-                BackColor = host.BackColor,
-                ForeColor = host.ForeColor,
-                LinkColor = host.ForeColor,
-                ActiveLinkColor = host.ForeColor,
-                VisitedLinkColor = host.ForeColor
+                // 背景与文字颜色沿用宿主窗口；链接也用文字颜色（带下划线），在深色背景上可读。
+                LinkColor = host.ForeColor
             };
             _page.LinkClicked += OnLinkClicked;
             host.Controls.Add(_page);
