@@ -100,10 +100,11 @@ namespace CssLauncherHost
                 targetHeight = Math.Max(targetHeight, 480);
 
                 // The minimum size is set before Size so the new size is never clamped by the old,
-                // smaller 800×600 minimum; the minimum itself is also capped to the work area.
+                // smaller 800×600 minimum; the minimum itself is capped to the target size, so it
+                // never pushes the window past the 94% cap.
                 MinimumSize = new Size(
-                    Math.Min((int)Math.Round(1024 * scale), workingArea.Width),
-                    Math.Min((int)Math.Round(700 * scale), workingArea.Height));
+                    Math.Min((int)Math.Round(1024 * scale), targetWidth),
+                    Math.Min((int)Math.Round(700 * scale), targetHeight));
                 Size = new Size(targetWidth, targetHeight);
                 CenterToScreen();
 
@@ -166,7 +167,7 @@ namespace CssLauncherHost
             _splashLogo.Margin = new Padding(0, 0, 0, 18);
             try
             {
-                var icon = LoadWindowIcon(128);
+                using var icon = LoadWindowIcon(128);
                 if (icon is not null)
                 {
                     _splashLogo.Image = icon.ToBitmap();
@@ -346,9 +347,9 @@ namespace CssLauncherHost
 
         private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
         {
-            // The flag records success only, so a failed navigation still lets the slow-load
-            // notice appear later.
-            _navigationCompleted = e.IsSuccess;
+            // The flag records the first success only, so a failed navigation before it still
+            // lets the slow-load notice appear later.
+            _navigationCompleted |= e.IsSuccess;
             if (e.IsSuccess)
             {
                 HostLog.Info("启动器界面加载完成");
@@ -357,6 +358,13 @@ namespace CssLauncherHost
             }
 
             HostLog.Error($"启动器界面加载失败：WebErrorStatus={e.WebErrorStatus}");
+            // Once the page has loaded, a failed navigation (e.g. F5 while the service restarts)
+            // is only logged and the window stays open.
+            if (_navigationCompleted)
+            {
+                return;
+            }
+
             var message = $"启动器界面加载失败（{e.WebErrorStatus}）。\n\n" +
                           $"本地服务地址：{_server.BaseUrl}\n" +
                           $"日志：{HostLog.LogPath}";
@@ -617,9 +625,12 @@ namespace CssLauncherHost
                     return icon;
                 }
 
-                // Builds an icon of the requested size from the loaded icon; the splash asks for
-                // 128.
-                return new Icon(icon, new Size(size, size));
+                // Builds an icon of the requested size from the loaded icon, which is then
+                // disposed; the splash asks for 128 and disposes the result.
+                using (icon)
+                {
+                    return new Icon(icon, new Size(size, size));
+                }
             }
             catch (Exception ex)
             {
