@@ -70,6 +70,12 @@ namespace CssLauncher.Tests
 
         private static string LogSince(long offset)
         {
+            // 新机器上窗口写下第一行日志之前，日志文件还不存在。
+            if (!File.Exists(HostLog.LogPath))
+            {
+                return string.Empty;
+            }
+
             using var stream = new FileStream(HostLog.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             stream.Seek(offset, SeekOrigin.Begin);
             using var reader = new StreamReader(stream);
