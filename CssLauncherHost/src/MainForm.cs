@@ -447,32 +447,32 @@ namespace CssLauncherHost
         /// </summary>
         private static string ResolveWebViewDataFolder()
         {
-            var anyPath = new List<string>();
+            var candidates = new List<string>();
 
             // 1) 显式覆盖（受限环境）
             var overrideDir = Environment.GetEnvironmentVariable("CSS_LAUNCHER_WEBVIEW_DATA");
             if (!string.IsNullOrWhiteSpace(overrideDir))
             {
-                anyPath.Add(overrideDir.Trim());
+                candidates.Add(overrideDir.Trim());
             }
 
             // 2) 标准：LocalAppData
-            anyPath.Add(Path.Combine(HostLog.DataDir, "webview2"));
+            candidates.Add(Path.Combine(HostLog.DataDir, "webview2"));
 
             // 3) 可写临时目录（无 localappdata 场景）
-            anyPath.Add(Path.Combine(Path.GetTempPath(), "CSSLauncher", "webview2"));
+            candidates.Add(Path.Combine(Path.GetTempPath(), "CSSLauncher", "webview2"));
 
             // 4) 最后回退：程序同目录（若用户文件夹完全只读）
             try
             {
-                anyPath.Add(Path.Combine(AppContext.BaseDirectory, "webview2"));
+                candidates.Add(Path.Combine(AppContext.BaseDirectory, "webview2"));
             }
             catch
             {
                 // ignored
             }
 
-            foreach (var candidate in anyPath)
+            foreach (var candidate in candidates)
             {
                 try
                 {
@@ -485,7 +485,7 @@ namespace CssLauncherHost
                     File.Delete(probe);
                     // Any candidate other than the first means a preferred folder failed and the
                     // choice is logged as a fallback.
-                    if (!string.Equals(candidate, anyPath[0], StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(candidate, candidates[0], StringComparison.OrdinalIgnoreCase))
                     {
                         HostLog.Warn("首选 WebView2 数据目录不可写，已回退到：" + candidate);
                     }
